@@ -145,7 +145,7 @@ public static class DataExecuteReference
     /// <summary>
     /// Calls the native create_database_connection_api and returns a mapped UdfResult&lt;string&gt;.
     /// </summary>
-    public static UdfResult<string> CreateDatabaseConnectionApi(string dbType, string dbPathWithName, int numThreads)
+    public static UdfResult<string> CreateDatabaseConnectionApi(string dbType, string dbPathWithName, int numThreads = 0)
     {
         nint resPtr = IntPtr.Zero;
         try

@@ -9,7 +9,6 @@ using System.Management;
 using Microsoft.Win32;
 using System.IO;
 using Newtonsoft.Json.Linq;
-using evrinor.ai.src.Services;
 
 namespace gardeto.addin.Services
 {

@@ -1,0 +1,62 @@
+using System;
+using System.Runtime.InteropServices;
+using gardeto.addin.Interop;
+
+namespace gardeto.addin.Helpers
+{
+    /// <summary>
+    /// Finds a db://name reference in the SYSTEM_CONFIGURATIONS catalog and reopens it, so refs
+    /// stored in a workbook keep working after Excel restarts.
+    /// </summary>
+    public static class DatabaseConnectionHelper
+    {
+        /// <summary>
+        /// False only when a catalogued database cannot be reopened; a ref the catalog does not
+        /// hold is left to the native core to resolve.
+        /// </summary>
+        public static bool EnsureConnected(string dbRef, out string error)
+        {
+            error = null;
+            if (string.IsNullOrWhiteSpace(dbRef)) { error = "database reference is empty"; return false; }
+            var entry = FindCatalogEntry(dbRef);
+            if (entry == null) return true;
+
+            string engine = string.Equals(entry.Value.connection, "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb";
+            var result = DataExecuteReference.CreateDatabaseConnectionApi(engine, entry.Value.location, 0);
+            if (result.Success) return true;
+            error = result.Error;
+            return false;
+        }
+
+        /// <summary>The catalog row (connection_name, physical_location) of db://name, or null.</summary>
+        internal static (string connection, string location)? FindCatalogEntry(string dbRef)
+        {
+            const string prefix = "db://";
+            string name = (dbRef ?? "").Trim();
+            if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) name = name.Substring(prefix.Length);
+
+            var cfg = DataExecuteReference.CreateDatabaseConnectionApi("duckdb", new DBPathHelper().GetInDiskDBPath("SYSTEM_CONFIGURATIONS"), 0);
+            if (!cfg.Success) return null;
+
+            // The rows are matched here rather than in SQL, so no value is spliced into the query.
+            int rc = DataExecuteReference.get_table_data_api(cfg.NativeHandle,
+                "SELECT database_name, connection_name, physical_location FROM databases",
+                out IntPtr values, out int rows, out int cols, out IntPtr err);
+            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
+            if (rc != 0 || values == IntPtr.Zero) return null;
+            try
+            {
+                var cells = new IntPtr[rows * cols];
+                Marshal.Copy(values, cells, 0, cells.Length);
+                for (int r = 1; r < rows; r++)
+                    if (string.Equals(NativeString.Utf8(cells[r * cols]), name, StringComparison.Ordinal))
+                        return (NativeString.Utf8(cells[r * cols + 1]), NativeString.Utf8(cells[r * cols + 2]));
+                return null;
+            }
+            finally
+            {
+                DataExecuteReference.free_table(values, rows, cols);
+            }
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace gardeto.addin.Helpers
+{
+    /// <summary>Identifier quoting by the engine the catalog records for a database ref.</summary>
+    public static class SqlDialect
+    {
+        /// <summary>`name` for MySQL refs, "name" otherwise; the quote character is doubled inside.</summary>
+        public static string QuoteIdent(string dbRef, string name)
+        {
+            var entry = DatabaseConnectionHelper.FindCatalogEntry(dbRef);
+            string q = entry != null && string.Equals(entry.Value.connection, "MySQL", StringComparison.OrdinalIgnoreCase) ? "`" : "\"";
+            return q + (name ?? "").Replace(q, q + q) + q;
+        }
+    }
+}
