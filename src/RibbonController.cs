@@ -77,6 +77,8 @@ namespace gardeto.addin
                 // builds a new one.
                 using (var f = new Ribbon.Forms.DeviceIdForm())
                     f.ShowDialog();
+                // A licence requested or extended in the window changes the licence label.
+                _ribbon?.Invalidate();
             }
             catch (Exception ex)
             {
