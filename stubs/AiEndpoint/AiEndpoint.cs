@@ -54,11 +54,11 @@ namespace AiEndpoint
                 status = 401;
                 reply = new { error = new { code = "401", message = "Access denied due to missing api-key." } };
             }
-            else if (path.EndsWith("/models"))
+            else if (path == "/openai/models")
             {
                 reply = new { data = new[] { new { id = "gpt-4o", created = 2 }, new { id = "gpt-4o-mini", created = 1 } } };
             }
-            else if (path.Contains("/deployments/") && path.EndsWith("/chat/completions") && context.Request.HttpMethod == "POST")
+            else if (path.StartsWith("/openai/deployments/") && path.EndsWith("/chat/completions") && context.Request.HttpMethod == "POST")
             {
                 var body = JObject.Parse(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
                 var user = body["messages"]?.LastOrDefault(m => (string)m["role"] == "user")?["content"];
