@@ -15,6 +15,9 @@ namespace gardeto.addin.DBManagement
     {
         public const string StageTable = "__cx_load_stage";
 
+        /// <summary>The "Auto" date format: a value with a time part fails as a date.</summary>
+        private const string IsoDate = "%Y-%m-%d";
+
         public static string Quote(string name) => "\"" + (name ?? "").Replace("\"", "\"\"") + "\"";
 
         private static string Literal(string text) => "'" + (text ?? "").Replace("'", "''") + "'";
@@ -35,7 +38,7 @@ namespace gardeto.addin.DBManagement
             {
                 $"COUNT(*) FILTER (WHERE {IsNa(c)})",
                 $"COUNT(*) FILTER (WHERE NOT {IsNa(c)} AND TRY_CAST(TRIM({Quote(c)}) AS DOUBLE) IS NULL)",
-                $"COUNT(*) FILTER (WHERE NOT {IsNa(c)} AND TRY_CAST(TRIM({Quote(c)}) AS DATE) IS NULL)",
+                $"COUNT(*) FILTER (WHERE NOT {IsNa(c)} AND TRY_STRPTIME(TRIM({Quote(c)}), {Literal(IsoDate)}) IS NULL)",
                 $"COUNT(*) FILTER (WHERE NOT {IsNa(c)} AND TRY_CAST(TRIM({Quote(c)}) AS TIMESTAMP) IS NULL)",
             });
             return $"SELECT {string.Join(", ", counts)} FROM {Quote(StageTable)}";
@@ -63,8 +66,9 @@ namespace gardeto.addin.DBManagement
                 string expr = c.type switch
                 {
                     CsvColumnType.Number => $"CASE WHEN {IsNa(c.name)} THEN NULL ELSE TRY_CAST({v} AS DOUBLE) END",
-                    CsvColumnType.Date when c.dateFormat != null => $"CASE WHEN {IsNa(c.name)} THEN NULL ELSE CAST(TRY_STRPTIME({v}, {Literal(c.dateFormat)}) AS {target}) END",
-                    CsvColumnType.Date => $"CASE WHEN {IsNa(c.name)} THEN NULL ELSE TRY_CAST({v} AS {target}) END",
+                    CsvColumnType.Date when c.dateFormat != null || !c.isTimestamp =>
+                        $"CASE WHEN {IsNa(c.name)} THEN NULL ELSE CAST(TRY_STRPTIME({v}, {Literal(c.dateFormat ?? IsoDate)}) AS {target}) END",
+                    CsvColumnType.Date => $"CASE WHEN {IsNa(c.name)} THEN NULL ELSE TRY_CAST({v} AS TIMESTAMP) END",
                     _ => Quote(c.name),
                 };
                 return $"{expr} AS {Quote(c.name)}";
