@@ -60,6 +60,29 @@ namespace gardeto.addin.tests
         }
 
         [Fact]
+        public void Setup_table_saves_and_shows_again()
+        {
+            TestEnv.Open();
+            new ExcelEntry().AutoOpen();
+            var table = typeof(SetupTable).GetField("table", BindingFlags.NonPublic | BindingFlags.Instance);
+            using (var setup = new SetupTable())
+            {
+                setup.LoadExistingTable("db://nosuch", "load_setup");
+                var rows = (System.Data.DataTable)table.GetValue(setup);
+                rows.Rows.Add("sales \"q\".csv", "CSV", true, DBNull.Value);
+                rows.Rows.Add("b.xlsx", "XLSX", false, "Sheet 1");
+                typeof(SetupTable).GetMethod("save_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(setup, new object[] { null, EventArgs.Empty });
+            }
+            using (var again = new SetupTable())
+            {
+                again.LoadExistingTable("db://SYSTEM_CONFIGURATIONS", "load_setup");
+                var rows = ((System.Data.DataTable)table.GetValue(again)).Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray).ToList();
+                Assert.Equal(new object[] { "sales \"q\".csv", "CSV", "true", DBNull.Value }, rows[0]);
+                Assert.Equal(new object[] { "b.xlsx", "XLSX", "false", "Sheet 1" }, rows[1]);
+            }
+        }
+
+        [Fact]
         public void Connection_manager_saves_refuses_and_deletes()
         {
             TestEnv.Open();

@@ -181,7 +181,8 @@ namespace gardeto.addin.Ribbon.Forms
             if (pageable)
             {
                 _pagedSql = last;
-                _total = SqlEditorHelper.RunCountQuery(_dbRef, last);
+                // The line break ends a trailing line comment before the count's closing parenthesis.
+                _total = SqlEditorHelper.RunCountQuery(_dbRef, last + "\n");
                 ShowPage(0);
                 return;
             }
@@ -209,7 +210,7 @@ namespace gardeto.addin.Ribbon.Forms
 
         /// <summary>One page of a query's rows.</summary>
         internal static string PageSql(string query, int page) =>
-            $"SELECT * FROM ({query.Trim().TrimEnd(';')}) AS __page LIMIT {PageSize} OFFSET {(long)page * PageSize}";
+            $"SELECT * FROM ({query.Trim().TrimEnd(';')}\n) AS __page LIMIT {PageSize} OFFSET {(long)page * PageSize}";
 
         private bool Execute(string sql, out string[][] rows, out string error)
         {
