@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using gardeto.addin.Interop;
 
@@ -34,29 +36,31 @@ namespace gardeto.addin.Helpers
             const string prefix = "db://";
             string name = (dbRef ?? "").Trim();
             if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) name = name.Substring(prefix.Length);
-
-            var cfg = DataExecuteReference.CreateDatabaseConnectionApi("duckdb", new DBPathHelper().GetInDiskDBPath("SYSTEM_CONFIGURATIONS"), 0);
-            if (!cfg.Success) return null;
-
             // The rows are matched here rather than in SQL, so no value is spliced into the query.
+            var row = CatalogRows().FirstOrDefault(r => string.Equals(r[0], name, StringComparison.Ordinal));
+            return row == null ? null : (row[1], row[2]);
+        }
+
+        /// <summary>
+        /// The catalog's databases as (database_name, connection_name, physical_location,
+        /// created_on), by name; empty when the catalog cannot be read.
+        /// </summary>
+        internal static List<string[]> CatalogRows()
+        {
+            var result = new List<string[]>();
+            var cfg = DataExecuteReference.CreateDatabaseConnectionApi("duckdb", new DBPathHelper().GetInDiskDBPath("SYSTEM_CONFIGURATIONS"), 0);
+            if (!cfg.Success) return result;
             int rc = DataExecuteReference.get_table_data_api(cfg.NativeHandle,
-                "SELECT database_name, connection_name, physical_location FROM databases",
+                "SELECT database_name, connection_name, physical_location, CAST(created_on AS VARCHAR) FROM databases ORDER BY database_name",
                 out IntPtr values, out int rows, out int cols, out IntPtr err);
             if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
-            if (rc != 0 || values == IntPtr.Zero) return null;
-            try
-            {
-                var cells = new IntPtr[rows * cols];
-                Marshal.Copy(values, cells, 0, cells.Length);
-                for (int r = 1; r < rows; r++)
-                    if (string.Equals(NativeString.Utf8(cells[r * cols]), name, StringComparison.Ordinal))
-                        return (NativeString.Utf8(cells[r * cols + 1]), NativeString.Utf8(cells[r * cols + 2]));
-                return null;
-            }
-            finally
-            {
-                DataExecuteReference.free_table(values, rows, cols);
-            }
+            if (rc != 0 || values == IntPtr.Zero) return result;
+            var cells = new IntPtr[rows * cols];
+            Marshal.Copy(values, cells, 0, cells.Length);
+            for (int r = 1; r < rows; r++)
+                result.Add(Enumerable.Range(0, cols).Select(c => NativeString.Utf8(cells[r * cols + c])).ToArray());
+            DataExecuteReference.free_table(values, rows, cols);
+            return result;
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using gardeto.addin.Helpers;
 using gardeto.addin.Interop;
@@ -111,26 +110,9 @@ namespace gardeto.addin.Ribbon.Forms
             if (!cfg.Success) { error = "Catalog unavailable: " + cfg.Error; return items; }
             catalogHandle = cfg.NativeHandle;
 
-            int rc = DataExecuteReference.get_table_data_api(catalogHandle,
-                "SELECT database_name, connection_name, physical_location, CAST(created_on AS VARCHAR) FROM databases ORDER BY database_name",
-                out IntPtr values, out int rows, out int cols, out IntPtr err);
-            if (rc != 0 || values == IntPtr.Zero)
+            foreach (var row in DatabaseConnectionHelper.CatalogRows())
             {
-                error = "Catalog query failed: " + (NativeString.Utf8(err) ?? $"native returned {rc}");
-                if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
-                return items;
-            }
-            var cells = new IntPtr[rows * cols];
-            Marshal.Copy(values, cells, 0, cells.Length);
-            for (int r = 1; r < rows; r++)
-            {
-                var item = new DatabaseItem
-                {
-                    Name = NativeString.Utf8(cells[r * cols]),
-                    Engine = NativeString.Utf8(cells[r * cols + 1]),
-                    Location = NativeString.Utf8(cells[r * cols + 2]),
-                    CreatedDateTime = NativeString.Utf8(cells[r * cols + 3]),
-                };
+                var item = new DatabaseItem { Name = row[0], Engine = row[1], Location = row[2], CreatedDateTime = row[3] };
                 var conn = DataExecuteReference.CreateDatabaseConnectionApi(
                     string.Equals(item.Engine, "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb", item.Location);
                 var meta = conn.Success ? SystemConfigurationsReference.GetDatabaseMetadataByRef(conn.Result) : null;
@@ -140,7 +122,6 @@ namespace gardeto.addin.Ribbon.Forms
                 item.Size = meta == null ? "" : FormatSize(meta.FileSizeBytes);
                 items.Add(item);
             }
-            DataExecuteReference.free_table(values, rows, cols);
             return items;
         }
 

@@ -126,22 +126,11 @@ namespace gardeto.addin.Ribbon.Forms
         internal static Dictionary<string, (string type, string path)> LoadCatalog()
         {
             var info = new Dictionary<string, (string type, string path)>();
-            var cfg = DataExecuteReference.CreateDatabaseConnectionApi("duckdb", new DBPathHelper().GetInDiskDBPath("SYSTEM_CONFIGURATIONS"));
-            if (!cfg.Success) return info;
-            int rc = DataExecuteReference.get_table_data_api(cfg.NativeHandle,
-                "SELECT database_name, connection_name, physical_location FROM databases ORDER BY database_name",
-                out IntPtr values, out int rows, out int cols, out IntPtr err);
-            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
-            if (rc != 0 || values == IntPtr.Zero) return info;
-            var cells = new IntPtr[rows * cols];
-            Marshal.Copy(values, cells, 0, cells.Length);
-            for (int r = 1; r < rows; r++)
+            foreach (var row in DatabaseConnectionHelper.CatalogRows())
             {
-                string name = NativeString.Utf8(cells[r * cols]);
-                string engine = string.Equals(NativeString.Utf8(cells[r * cols + 1]), "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb";
-                if (!string.IsNullOrWhiteSpace(name)) info[name] = (engine, NativeString.Utf8(cells[r * cols + 2]) ?? "");
+                string engine = string.Equals(row[1], "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb";
+                if (!string.IsNullOrWhiteSpace(row[0])) info[row[0]] = (engine, row[2] ?? "");
             }
-            DataExecuteReference.free_table(values, rows, cols);
             return info;
         }
 
