@@ -234,12 +234,14 @@ namespace gardeto.addin
             {
                 // Build SQL safely by quoting the identifier (dialect-aware)
                 var quoted = SqlDialect.QuoteIdent(dbRef, tableName);
-                // Any error from DS_ExecuteSQLQuery comes back as a returned array, not an
-                // exception, so this reports success even when the drop failed.
                 var sql = $"DROP TABLE {quoted}";
 
-                // Execute the delete using the existing dialect-aware execute method
-                DS_ExecuteSQLQuery(dbRef, sql, "");
+                // Execute the delete using the existing dialect-aware execute method; its licence
+                // text and errors come back as a 1x1 array, not an exception.
+                var answer = DS_ExecuteSQLQuery(dbRef, sql, "");
+                if (answer.Length == 1 && answer[0, 0] is string text
+                    && (text == "PLEASE CHECK THE LICENSE" || text.StartsWith("DB ERROR: ") || text.StartsWith("ERROR: ")))
+                    return text;
 
                 return "Table Successfully Deleted";
             }

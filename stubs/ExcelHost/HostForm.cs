@@ -176,6 +176,7 @@ namespace ExcelHost
             for (int c = 0; c < cells.GetLength(1); c++) _grid.Columns.Add("c" + c, ((char)('A' + c % 26)).ToString());
             for (int r = 0; r < cells.GetLength(0); r++)
                 _grid.Rows.Add(Enumerable.Range(0, cells.GetLength(1)).Select(c => cells[r, c] is ExcelError x ? ErrorText(x) : cells[r, c]).ToArray());
+            _grid.AutoResizeColumns();
         }
 
         private static string ErrorText(ExcelError e) => e switch

@@ -559,7 +559,7 @@ namespace gardeto.addin.Ribbon.Forms
             catch { /* leave sheets empty */ }
             finally
             {
-                if (opened && wb != null) { wb.Close(false); Marshal.ReleaseComObject(wb); }
+                if (opened && wb != null) { wb.Close(false); if (Marshal.IsComObject(wb)) Marshal.ReleaseComObject(wb); }
             }
         }
 
