@@ -23,12 +23,15 @@ namespace gardeto.addin.Helpers
             var entry = FindCatalogEntry(dbRef);
             if (entry == null) return true;
 
-            string engine = string.Equals(entry.Value.connection, "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb";
-            var result = DataExecuteReference.CreateDatabaseConnectionApi(engine, entry.Value.location, 0);
+            var result = DataExecuteReference.CreateDatabaseConnectionApi(EngineOf(entry.Value.connection), entry.Value.location, 0);
             if (result.Success) return true;
             error = result.Error;
             return false;
         }
+
+        /// <summary>The native engine type ("mysql" or "duckdb") of a catalog connection_name.</summary>
+        internal static string EngineOf(string connectionName) =>
+            string.Equals(connectionName, "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb";
 
         /// <summary>The catalog row (connection_name, physical_location) of db://name, or null.</summary>
         internal static (string connection, string location)? FindCatalogEntry(string dbRef)

@@ -1,4 +1,4 @@
-using System;
+using gardeto.addin.DBManagement;
 
 namespace gardeto.addin.Helpers
 {
@@ -9,8 +9,8 @@ namespace gardeto.addin.Helpers
         public static string QuoteIdent(string dbRef, string name)
         {
             var entry = DatabaseConnectionHelper.FindCatalogEntry(dbRef);
-            string q = entry != null && string.Equals(entry.Value.connection, "MySQL", StringComparison.OrdinalIgnoreCase) ? "`" : "\"";
-            return q + (name ?? "").Replace(q, q + q) + q;
+            bool mySql = entry != null && DatabaseConnectionHelper.EngineOf(entry.Value.connection) == "mysql";
+            return mySql ? MySqlLoadHelper.Quote(name) : CsvTypeLoadHelper.Quote(name);
         }
     }
 }

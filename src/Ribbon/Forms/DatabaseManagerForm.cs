@@ -113,8 +113,7 @@ namespace gardeto.addin.Ribbon.Forms
             foreach (var row in DatabaseConnectionHelper.CatalogRows())
             {
                 var item = new DatabaseItem { Name = row[0], Engine = row[1], Location = row[2], CreatedDateTime = row[3] };
-                var conn = DataExecuteReference.CreateDatabaseConnectionApi(
-                    string.Equals(item.Engine, "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb", item.Location);
+                var conn = DataExecuteReference.CreateDatabaseConnectionApi(DatabaseConnectionHelper.EngineOf(item.Engine), item.Location);
                 var meta = conn.Success ? SystemConfigurationsReference.GetDatabaseMetadataByRef(conn.Result) : null;
                 if (conn.Success) { item.DbRef = conn.Result; item.NativeHandle = conn.NativeHandle; }
                 item.Tables = meta == null ? "(unavailable: " + (conn.Error ?? "no metadata") + ")"

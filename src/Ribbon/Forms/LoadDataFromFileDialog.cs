@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using ExcelDna.Integration;
+using gardeto.addin.Helpers;
 using gardeto.addin.Interop;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -31,7 +32,7 @@ namespace gardeto.addin.Ribbon.Forms
         }
 
         private FileMode Mode => (FileMode)Math.Max(0, _cmbKind.SelectedIndex);
-        private bool TargetIsMySql => string.Equals(_target.Engine, "MySQL", StringComparison.OrdinalIgnoreCase);
+        private bool TargetIsMySql => DatabaseConnectionHelper.EngineOf(_target.Engine) == "mysql";
 
         private void BuildUI()
         {

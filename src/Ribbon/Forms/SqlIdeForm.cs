@@ -128,8 +128,7 @@ namespace gardeto.addin.Ribbon.Forms
             var info = new Dictionary<string, (string type, string path)>();
             foreach (var row in DatabaseConnectionHelper.CatalogRows())
             {
-                string engine = string.Equals(row[1], "MySQL", StringComparison.OrdinalIgnoreCase) ? "mysql" : "duckdb";
-                if (!string.IsNullOrWhiteSpace(row[0])) info[row[0]] = (engine, row[2] ?? "");
+                if (!string.IsNullOrWhiteSpace(row[0])) info[row[0]] = (DatabaseConnectionHelper.EngineOf(row[1]), row[2] ?? "");
             }
             return info;
         }
