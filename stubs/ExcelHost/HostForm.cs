@@ -26,7 +26,7 @@ namespace ExcelHost
         private object _ribbon;
         private readonly FlowLayoutPanel _ribbonPanel = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 96, BackColor = Color.FromArgb(245, 246, 250) };
         private readonly TextBox _formula = new TextBox { Dock = DockStyle.Fill, Font = new Font("Consolas", 10F) };
-        private readonly DataGridView _grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, ColumnHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells };
+        private readonly DataGridView _grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, ColumnHeadersVisible = false };
         private readonly Label _status = new Label { Dock = DockStyle.Bottom, Height = 24 };
 
         [STAThread]
