@@ -177,6 +177,7 @@ namespace gardeto.addin
                 if (tblStatus != 0 || tblValues == IntPtr.Zero || tblRows < 2)
                 {
                     if (tblError != IntPtr.Zero) DataExecuteReference.free_string(tblError);
+                    if (tblValues != IntPtr.Zero) DataExecuteReference.free_table(tblValues, tblRows, tblCols);
                     return null;
                 }
 
@@ -208,11 +209,12 @@ namespace gardeto.addin
         {
             try
             {
-                // Only an exception changes the result; the native return text is freed unread, so
-                // a SQL error inside the file still yields "1".
+                // The native side answers "Error..." when the file cannot be read or its SQL fails;
+                // that text is shown instead of "1".
                 IntPtr resPtr = DataExecuteReference.run_sql_from_file_api(dbName, fileLocation);
+                string resStr = NativeString.Utf8(resPtr);
                 DataExecuteReference.free_string(resPtr);
-                return "1";
+                return resStr != null && resStr.StartsWith("Error") ? resStr : "1";
             }
             catch (Exception)
             {
@@ -288,11 +290,11 @@ namespace gardeto.addin
                 // statements that begin with a comment pass through uncapped.
                 bool isSelectQuery = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase);
                 bool isNewTableOutput = string.IsNullOrWhiteSpace(outputTableName);
-                // The limit of MaxOutputRows + 2 leaves room for the header row plus one extra
-                // row, so more than 1,000,000 rows can be detected below. A wrapped query with a
-                // trailing semicolon inside the parentheses would not parse.
+                // The limit of MaxOutputRows + 2 leaves room for one extra row, so more than
+                // 1,000,000 rows can be detected below. Trailing semicolons are dropped, since
+                // they would not parse inside the parentheses.
                 string effectiveSql = (isSelectQuery && isNewTableOutput)
-                    ? $"SELECT * FROM ({sql}) AS _t LIMIT {MaxOutputRows + 2}"
+                    ? $"SELECT * FROM ({sql.TrimEnd(';', ' ', '\t', '\r', '\n')}) AS _t LIMIT {MaxOutputRows + 2}"
                     : sql;
 
                 int status = DataExecuteReference.execute_sql_query_api(dbName, effectiveSql, out IntPtr values, out int rows, out int cols, outputTableName, out IntPtr errPtr);
@@ -319,9 +321,9 @@ namespace gardeto.addin
                     return new object[,] { { "NO DATA RETURNED" } };
                 }
 
-                // rows includes the header, so up to MaxOutputRows + 2 rows can arrive from the
-                // capped query; above MaxOutputRows the table is freed and an error returned.
-                if (rows > MaxOutputRows)
+                // rows includes the header, so up to MaxOutputRows + 3 rows can arrive from the
+                // capped query; above MaxOutputRows data rows the table is freed and an error returned.
+                if (rows - 1 > MaxOutputRows)
                 {
                     DataExecuteReference.free_table(values, rows, cols);
                     return new object[,] { { "ERROR: Query returns more than 1,000,000 rows. Use the outputTableName parameter to store results in a table instead." } };
@@ -377,13 +379,14 @@ namespace gardeto.addin
                 }
 
                 // The window handle is cast through int, which truncates on 64-bit Excel. The
-                // NativeWindow wrapper is never released.
+                // NativeWindow wrapper is released once the load returns.
                 var hwnd = new System.IntPtr((int)ExcelDnaUtil.WindowHandle);
                 var nativeWindow = new System.Windows.Forms.NativeWindow();
                 nativeWindow.AssignHandle(hwnd);
 
-                IntPtr resPtr = DataExecuteReference.load_csv_data(
-                    dbName, tableName, path);
+                IntPtr resPtr;
+                try { resPtr = DataExecuteReference.load_csv_data(dbName, tableName, path); }
+                finally { nativeWindow.ReleaseHandle(); }
 
                 if (resPtr == IntPtr.Zero)
                     return "#ERROR";
@@ -424,8 +427,9 @@ namespace gardeto.addin
                 var nativeWindow = new System.Windows.Forms.NativeWindow();
                 nativeWindow.AssignHandle(hwnd);
 
-                IntPtr resPtr = DataExecuteReference.load_txt_data(
-                    dbName, tableName, path);
+                IntPtr resPtr;
+                try { resPtr = DataExecuteReference.load_txt_data(dbName, tableName, path); }
+                finally { nativeWindow.ReleaseHandle(); }
 
                 if (resPtr == IntPtr.Zero)
                     return "#ERROR";

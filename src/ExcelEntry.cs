@@ -33,6 +33,7 @@ public class ExcelEntry : IExcelAddIn
             if(string.IsNullOrWhiteSpace(dbPath))
             {
                 NativeLogger.Warn("Invalid DB Path");
+                return;
             }
 
             // IF NOT EXISTS and ON CONFLICT DO NOTHING let this run on every load: existing rows

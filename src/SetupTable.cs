@@ -48,22 +48,25 @@ namespace gardeto.addin
         {
             try
             {
-                // Each row becomes a dictionary keyed by column name. Loaded tables type every
-                // column as string, while the empty table types Run as bool, so the JSON kind of
-                // Run depends on which path built the table.
+                // Each row becomes a dictionary keyed by column name; an empty cell becomes JSON
+                // null. Loaded tables type every column as string, while the empty table types Run
+                // as bool, so the JSON kind of Run depends on which path built the table.
                 var rows = table.Rows.Cast<DataRow>()
                              .Select(row => table.Columns.Cast<DataColumn>()
-                                 .ToDictionary(col => col.ColumnName, col => row[col]))
+                                 .ToDictionary(col => col.ColumnName, col => row[col] is DBNull ? null : row[col]))
                              .ToList();
 
                 var json = JsonSerializer.Serialize(rows);
 
-                DataExecuteReference.create_setup_table("load_setup", json);
-                // Closes only if create_setup_table returned without throwing.
+                // Closes only if create_setup_table saved the rows; otherwise the form stays open
+                // with the edits and says why.
+                if (DataExecuteReference.create_setup_table("load_setup", json) != 0)
+                    throw new InvalidOperationException("the setup table could not be written.");
                 this.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Save failed: " + ex.Message, "Setup Table", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

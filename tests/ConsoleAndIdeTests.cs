@@ -104,9 +104,11 @@ namespace gardeto.addin.tests
             Click("BtnSave_Click");
             Assert.Contains("it's local", Field<ListBox>("_listConnections").Items.Cast<string>());
             Assert.Equal("gardeto:p@ss@localhost:3307", Field<Dictionary<string, string>>("_connectionMap")["it's local"]);
+            Assert.Equal("Saved successfully.", Field<Label>("_lblStatus").Text);
 
             Click("BtnDelete_Click");
             Assert.DoesNotContain("it's local", Field<ListBox>("_listConnections").Items.Cast<string>());
+            Assert.Equal("Deleted.", Field<Label>("_lblStatus").Text);
         }
 
         [Fact]
@@ -150,6 +152,13 @@ namespace gardeto.addin.tests
             var rows = Query(my, "SELECT name, n, d FROM `t``x` ORDER BY n DESC");
             Assert.Equal(new[] { "O'Neil \\ co", "2.5", "2024-01-31" }, rows[1]);
             Assert.Equal(new string[] { null, null, null }, rows[2]);
+
+            // The wizard's overwrite check sees only the target database, not the whole server.
+            var other = WorksheetFunctionTests.NewMySql("gardeto_other");
+            var otherHandle = DataExecuteReference.CreateDatabaseConnectionApi("mysql", TestEnv.MySqlServer + "/gardeto_other").NativeHandle;
+            bool Exists(string dbRef, IntPtr target) { using var wizard = new LoadCsvTypedWizardForm("x", dbRef, target, true); return (bool)typeof(LoadCsvTypedWizardForm).GetMethod("TableExists", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wizard, new object[] { "t`x" }); }
+            Assert.True(Exists(my, handle));
+            Assert.False(Exists(other, otherHandle));
         }
     }
 }

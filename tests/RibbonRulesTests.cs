@@ -1,12 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using AiEndpoint;
 using cakecodex.ai.Models;
 using cakecodex.ai.Providers;
 using cakecodex.ai.Services;
 using gardeto.addin.Helpers;
+using gardeto.addin.Ribbon.Forms;
 using gardeto.addin.Services;
 using Xunit;
 
@@ -65,6 +68,18 @@ namespace gardeto.addin.tests
             Assert.Equal("c", back.ActiveApiKey());
             back.Vendor = "azure";
             Assert.Throws<InvalidOperationException>(() => CompletionProviderFactory.Create(back));
+            // An Azure deployment name typed over the saved one is what gets saved.
+            back.AzureApiKey = "k";
+            AIConfigService.Save(back);
+            using (var dlg = new AISettingsDialog())
+            {
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                var model = (ComboBox)typeof(AISettingsDialog).GetField("_cmbModel", flags).GetValue(dlg);
+                model.Text = "new-dep";
+                Assert.Equal("new-dep", ((AIConfiguration)typeof(AISettingsDialog).GetMethod("BuildConfig", flags).Invoke(dlg, null)).Model);
+                model.Text = "";
+                Assert.StartsWith("Enter the Azure deployment name", (string)typeof(AISettingsDialog).GetMethod("ValidateInputs", flags).Invoke(dlg, new object[] { true }));
+            }
             File.Delete(AIConfigService.SettingsPath);
             Assert.Null(AIConfigService.Load().Vendor);
         }

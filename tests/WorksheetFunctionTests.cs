@@ -119,6 +119,7 @@ namespace gardeto.addin.tests
             Assert.Equal("ERROR: No column names provided", QueryBuilderUDF.CX_Select(db, "people", Col(ExcelEmpty.Value, ExcelMissing.Value), 0)[0, 0]);
             Assert.StartsWith("ERROR: unknown database reference", (string)QueryBuilderUDF.CX_TopN("db://nosuch", "t", 1)[0, 0]);
             Assert.StartsWith("ERROR: ", (string)QueryBuilderUDF.CX_SortTable(db, "nosuch", "a", 0)[0, 0]);
+            Assert.StartsWith("Error", DataExecuteUDF.DS_RunSQLFromFile(db, TestEnv.Temp("bad.sql", "CREATE TABLE ok(a INT);\nINSERT INTO nosuch VALUES (1);")));
         }
     }
 }

@@ -390,16 +390,13 @@ namespace gardeto.addin.Functions
 
                 if (result != 0)
                 {
-                    // Strings here are decoded with PtrToStringAnsi, not the UTF-8 helper the
-                    // table functions use, so non-ASCII text is read using the system ANSI code
-                    // page.
                     string msg = errPtr != IntPtr.Zero
-                        ? (System.Runtime.InteropServices.Marshal.PtrToStringAnsi(errPtr) ?? "Unknown error")
+                        ? (NativeString.Utf8(errPtr) ?? "Unknown error")
                         : $"Native error code {result}";
                     return "ERROR: " + msg;
                 }
                 return valuePtr != IntPtr.Zero
-                    ? (System.Runtime.InteropServices.Marshal.PtrToStringAnsi(valuePtr) ?? string.Empty)
+                    ? (NativeString.Utf8(valuePtr) ?? string.Empty)
                     : string.Empty;
             }
             catch (Exception e)

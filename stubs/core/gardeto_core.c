@@ -701,7 +701,8 @@ static char *js_value(const char **pp)
 {
     const char *p = js_ws(*pp);
     if (*p == '"') { char *s = js_string(&p); *pp = p; return s; }
-    if (*p == '{' || *p == '[') {
+    if (*p == '{' || *p == '[') {   /* a nested object or array is kept as its JSON text */
+        const char *start = p;
         int depth = 0;
         do {
             if (*p == '"') { free(js_string(&p)); continue; }
@@ -710,7 +711,7 @@ static char *js_value(const char **pp)
             p++;
         } while (*p && depth > 0);
         *pp = p;
-        return NULL;
+        return strndup(start, p - start);
     }
     const char *start = p;
     while (*p && *p != ',' && *p != '}' && *p != ']' && !isspace((unsigned char)*p)) p++;

@@ -170,7 +170,12 @@ namespace gardeto.addin.Ribbon.FormHelpers
                 int rc = DataExecuteReference.get_table_data_api(
                     createRes.NativeHandle, "SHOW TABLES",
                     out IntPtr arrPtr, out int rows, out int cols, out IntPtr errPtr);
-                if (rc != 0 || arrPtr == IntPtr.Zero || rows < 2) return string.Empty;
+                if (errPtr != IntPtr.Zero) DataExecuteReference.free_string(errPtr);
+                if (rc != 0 || arrPtr == IntPtr.Zero || rows < 2)
+                {
+                    if (arrPtr != IntPtr.Zero) DataExecuteReference.free_table(arrPtr, rows, cols);
+                    return string.Empty;
+                }
 
                 var cells = new IntPtr[rows * cols];
                 System.Runtime.InteropServices.Marshal.Copy(arrPtr, cells, 0, cells.Length);
@@ -194,6 +199,7 @@ namespace gardeto.addin.Ribbon.FormHelpers
                     int rc2 = DataExecuteReference.get_table_data_api(
                         createRes.NativeHandle, $"DESCRIBE \"{quotedName}\"",
                         out IntPtr cArr, out int cRows, out int cCols, out IntPtr cErr);
+                    if (cErr != IntPtr.Zero) DataExecuteReference.free_string(cErr);
                     // If DESCRIBE fails the table is still listed, just without columns.
                     if (rc2 != 0 || cArr == IntPtr.Zero) { sb.AppendLine("Table: " + tableName); continue; }
 

@@ -385,8 +385,11 @@ namespace gardeto.addin.Ribbon.Forms
             int idx = _cmbVendor.SelectedIndex;
             // The current choice is captured before the list is cleared, so it can be restored
             // after a failure or kept in the loaded list.
-            string current = (_cmbModel.SelectedItem ?? _cmbModel.Text)?.ToString();
+            string current = _cmbModel.Text;
 
+            // The vendor stays fixed while its list loads, so the result cannot land on another
+            // vendor.
+            _cmbVendor.Enabled = false;
             _btnLoadModels.Enabled = false;
             _cmbModel.Enabled = false;
             _lblTestResult.ForeColor = Color.DimGray;
@@ -425,6 +428,7 @@ namespace gardeto.addin.Ribbon.Forms
             }
             finally
             {
+                _cmbVendor.Enabled = true;
                 _btnLoadModels.Enabled = true;
                 _cmbModel.Enabled = true;
             }
@@ -472,7 +476,7 @@ namespace gardeto.addin.Ribbon.Forms
             var cfg = new AIConfiguration
             {
                 Vendor = vendorKey,
-                Model = (_cmbModel.SelectedItem ?? _cmbModel.Text)?.ToString()?.Trim(),
+                Model = _cmbModel.Text?.Trim(),
                 OpenAiApiKey = _txtOpenAiKey.Text.Trim(),
                 ClaudeApiKey = _txtClaudeKey.Text.Trim(),
                 AzureApiKey = _txtAzureKey.Text.Trim(),
@@ -495,7 +499,7 @@ namespace gardeto.addin.Ribbon.Forms
                 return "Enter the Azure endpoint URL (https://<resource>.openai.azure.com).";
             // Loading models passes requireModel false, because the list may still be empty before
             // loading.
-            if (requireModel && string.IsNullOrWhiteSpace((_cmbModel.SelectedItem ?? _cmbModel.Text)?.ToString()))
+            if (requireModel && string.IsNullOrWhiteSpace(_cmbModel.Text))
                 return IsAzure ? "Enter the Azure deployment name (e.g. gpt-4.1)." : "Select a model first.";
             return null;
         }

@@ -423,14 +423,15 @@ namespace gardeto.addin.Ribbon.Forms
         return;
       }
 
-      _lblStatus.ForeColor = Color.FromArgb(39, 174, 96);
-      _lblStatus.Text = "Saved successfully.";
       LoadConnections();
 
       // After the reload, the saved entry is reselected by name. This refills the fields from the
-      // stored string through the selection handler.
+      // stored string through the selection handler, which clears the status, so the success
+      // message is set after it.
       int idx = _listConnections.Items.IndexOf(name);
       if (idx >= 0) _listConnections.SelectedIndex = idx;
+      _lblStatus.ForeColor = Color.FromArgb(39, 174, 96);
+      _lblStatus.Text = "Saved successfully.";
     }
 
     private void BtnDelete_Click(object sender, EventArgs e)
@@ -457,11 +458,11 @@ namespace gardeto.addin.Ribbon.Forms
         return;
       }
 
-      _lblStatus.Text = "Deleted.";
       // The form is reset to blank defaults before the list is reloaded, so the deleted entry's
-      // fields do not stay on screen.
+      // fields do not stay on screen. The reset clears the status, so it is set afterwards.
       BtnNew_Click(null, EventArgs.Empty);
       LoadConnections();
+      _lblStatus.Text = "Deleted.";
     }
   }
 }

@@ -259,7 +259,9 @@ namespace gardeto.addin.Ribbon.Forms
 
             Controls.Add(root);
 
-            FormClosing += (s, e) => CleanupStage();
+            // While a load or persist runs on the worker thread the form stays open (Cancel is
+            // disabled then too), so the stage is never dropped under it.
+            FormClosing += (s, e) => { if (_progress.Visible) e.Cancel = true; else CleanupStage(); };
         }
 
         private static Button MakeButton(string text, Color back, Color fore, int width = 120)
@@ -599,7 +601,12 @@ namespace gardeto.addin.Ribbon.Forms
             }
 
             string stageError;
-            if (!EnsureStageReady(out stageError)) { SetError(stageError); return; }
+            if (!EnsureStageReady(out stageError))
+            {
+                SetError(stageError);
+                if (tempCsv != null) { try { File.Delete(tempCsv); } catch { } }
+                return;
+            }
             SetBusy(true);
             _progress.Style = ProgressBarStyle.Continuous;
             _progress.Maximum = 100;
@@ -1083,7 +1090,10 @@ namespace gardeto.addin.Ribbon.Forms
         {
             // Single quotes are doubled because the name is embedded in a string literal.
             string safe = (table ?? "").Replace("'", "''");
-            string sql = "SELECT COUNT(*) FROM information_schema.tables WHERE table_name = '" + safe + "'";
+            // On MySQL information_schema spans every database on the server, so the match is
+            // kept to the connected one.
+            string sql = "SELECT COUNT(*) FROM information_schema.tables WHERE table_name = '" + safe + "'"
+                       + (_targetIsMySql ? " AND table_schema = DATABASE()" : "");
             string[][] rows; string error;
             // Any query failure is treated as "does not exist", which skips the overwrite prompt.
             if (!RunQueryOn(_targetHandle, sql, out rows, out error) || rows.Length < 2) return false;
@@ -1130,7 +1140,7 @@ namespace gardeto.addin.Ribbon.Forms
         private void SetBusy(bool busy)
         {
             _progress.Visible = busy;
-            _btnNext.Enabled = _btnBack.Enabled = _btnPersist.Enabled = _btnAllText.Enabled = !busy;
+            _btnNext.Enabled = _btnBack.Enabled = _btnPersist.Enabled = _btnAllText.Enabled = _btnCancel.Enabled = !busy;
         }
 
         // Surface a failure in the always-visible status label (red text) so the user sees
