@@ -1,5 +1,5 @@
 /* Replacement for the add-in's native core, gardeto.core.dll, which cannot be had here: the entry
- * points the C# calls (PLAN.md, "Native core contract") over DuckDB's C API and libmariadb.
+ * points the C# calls, over DuckDB's C API and libmariadb.
  * Strings are UTF-8 and malloc'd; tables are row-major char*[rows*cols], header row first, SQL NULL
  * as a null pointer. Values are bound as parameters, identifiers quoted per engine. */
 #define _GNU_SOURCE
