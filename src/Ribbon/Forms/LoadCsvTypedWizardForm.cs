@@ -84,7 +84,7 @@ namespace gardeto.addin.Ribbon.Forms
         private static readonly string[] TypeNames = new[] { "Text", "Number", "Date" };
 
         private readonly List<string> _columns = new List<string>();
-        private DataGridViewComboBoxColumn _colDateFmtCol;   // third grid column: per-date format picker
+        private DataGridViewComboBoxColumn _dateFmtGridColumn;   // third grid column: per-date format picker
         private string[] _colDateFmt;                        // resolved per-column format, captured in Step 2
         private Button _btnBack;
         private Button _btnNext;
@@ -349,12 +349,12 @@ namespace gardeto.addin.Ribbon.Forms
             // Third column: per-date format picker. Enabled only for date-type columns; its editing combo is
             // switched to DropDown so the user can also type a custom format for the native parser.
             // Keeping the format separate from the type dropdown - one tidy column per concern.
-            _colDateFmtCol = new DataGridViewComboBoxColumn { HeaderText = "Date Format (only for Date)", FillWeight = 35, FlatStyle = FlatStyle.Flat };
-            _colDateFmtCol.Items.AddRange(DateFormatPresets.Select(d => d.Label).ToArray());
+            _dateFmtGridColumn = new DataGridViewComboBoxColumn { HeaderText = "Date Format (only for Date)", FillWeight = 35, FlatStyle = FlatStyle.Flat };
+            _dateFmtGridColumn.Items.AddRange(DateFormatPresets.Select(d => d.Label).ToArray());
 
             _gridTypes.Columns.Add(colName);
             _gridTypes.Columns.Add(colType);
-            _gridTypes.Columns.Add(_colDateFmtCol);
+            _gridTypes.Columns.Add(_dateFmtGridColumn);
 
             // Commit combo edits immediately so CellValueChanged fires to sync the format cell's enable state.
             _gridTypes.CurrentCellDirtyStateChanged += (s, e) =>
@@ -390,7 +390,7 @@ namespace gardeto.addin.Ribbon.Forms
                     string typed = e.FormattedValue?.ToString();
                     // A typed value not in the column's items would raise DataError on commit, so
                     // it is added first; the list is shared by every row.
-                    if (!string.IsNullOrWhiteSpace(typed) && !_colDateFmtCol.Items.Contains(typed)) _colDateFmtCol.Items.Add(typed);
+                    if (!string.IsNullOrWhiteSpace(typed) && !_dateFmtGridColumn.Items.Contains(typed)) _dateFmtGridColumn.Items.Add(typed);
                 }
             };
             // Cancelling here suppresses the default DataGridView error dialog for values outside
@@ -667,8 +667,8 @@ namespace gardeto.addin.Ribbon.Forms
                     NativeLogger.Warn("LoadCsvTypedWizardForm: drop stage warn — " + ignore);
 
                 IntPtr ptr = _mode == LoadDataFromFileDialog.FileMode.Txt
-                    ? DataExecuteReference.load_txt_data_with_progress(_stageDbRef, "__cx_load_stage", file, progressCb)
-                    : DataExecuteReference.load_csv_data_with_progress(_stageDbRef, "__cx_load_stage", file, progressCb);
+                    ? DataExecuteReference.load_txt_data_with_progress(_stageDbRef, CsvTypeLoadHelper.StageTable, file, progressCb)
+                    : DataExecuteReference.load_csv_data_with_progress(_stageDbRef, CsvTypeLoadHelper.StageTable, file, progressCb);
                 // A null native pointer is mapped to "-1" so it takes the same failure path as the
                 // native "-1" result.
                 string result = ptr != IntPtr.Zero ? NativeString.Utf8(ptr) : "-1";
@@ -692,7 +692,7 @@ namespace gardeto.addin.Ribbon.Forms
         {
             error = null;
             string[][] desc;
-            if (!RunQuery("DESCRIBE " + CsvTypeLoadHelper.Quote("__cx_load_stage"), out desc, out error)) return false;
+            if (!RunQuery("DESCRIBE " + CsvTypeLoadHelper.Quote(CsvTypeLoadHelper.StageTable), out desc, out error)) return false;
             _columns.Clear();
             // DESCRIBE returns a header row first, then one row per column with the name in its
             // first cell.
@@ -702,7 +702,7 @@ namespace gardeto.addin.Ribbon.Forms
             }
             if (_columns.Count == 0) { error = "No columns found in the CSV."; return false; }
             string[][] rows;
-            if (!RunQuery("SELECT * FROM " + CsvTypeLoadHelper.Quote("__cx_load_stage") + " LIMIT 10", out rows, out error)) return false;
+            if (!RunQuery("SELECT * FROM " + CsvTypeLoadHelper.Quote(CsvTypeLoadHelper.StageTable) + " LIMIT 10", out rows, out error)) return false;
             BindGrid(_gridSample, rows);
             return true;
         }
@@ -765,10 +765,10 @@ namespace gardeto.addin.Ribbon.Forms
             // Per-column date-failure analysis: one query returns the failure count for every date column
             // with an explicit format, at that format.
             _dateFmtFail.Clear();
-            var dataIdx = new List<int>();
+            var dateIdx = new List<int>();
             var dateCols = new List<(string col, string fmt)>();
             for (int i = 0; i < n; i++)
-                if (_types[i] == CsvColumnType.Date && _colDateFmt[i] != null) { dataIdx.Add(i); dateCols.Add((_columns[i], _colDateFmt[i])); }
+                if (_types[i] == CsvColumnType.Date && _colDateFmt[i] != null) { dateIdx.Add(i); dateCols.Add((_columns[i], _colDateFmt[i])); }
             if (dateCols.Count > 0)
             {
                 string[][] r;
@@ -779,7 +779,7 @@ namespace gardeto.addin.Ribbon.Forms
                     return;
                 }
                 for (int k = 0; k < dateCols.Count; k++)
-                    _dateFmtFail[dataIdx[k]] = ParseLong(r[1], k);
+                    _dateFmtFail[dateIdx[k]] = ParseLong(r[1], k);
             }
 
             _gridImpact.Rows.Clear();
@@ -804,10 +804,10 @@ namespace gardeto.addin.Ribbon.Forms
                 case CsvColumnType.Number: typeLabel = "Number"; return _cnum[i];
                 case CsvColumnType.Date:
                 {
-                    string txt = _colDateFmt?[i];
-                    if (txt != null) // explicit per-column format from the picker
+                    string fmt = _colDateFmt?[i];
+                    if (fmt != null) // explicit per-column format from the picker
                     {
-                        typeLabel = CsvTypeLoadHelper.FormatHasTime(txt) ? "Date (timestamp)" : "Date";
+                        typeLabel = CsvTypeLoadHelper.FormatHasTime(fmt) ? "Date (timestamp)" : "Date";
                         long f; return _dateFmtFail.TryGetValue(i, out f) ? f : 0L;
                     }
                     // Auto: native defaults to ISO yyyy-MM-dd; a column with real timestamps fails as to-Date.
@@ -880,7 +880,7 @@ namespace gardeto.addin.Ribbon.Forms
                     string fmt = _types[i] == CsvColumnType.Date ? _colDateFmt?[i] : null; // per-column format
                     bool ts = _types[i] == CsvColumnType.Date && DateAsTimestamp(i);       // format has a time → TIMESTAMP
                     cols.Add((_columns[i], _types[i], fmt, ts));
-                    string lbl; long cf = CnaFor(i, out lbl);
+                    long cf = CnaFor(i, out _);
                     if (cf > 0) typedNotes.Add(string.Format("  • {0} ({1}): {2} value(s)", _columns[i], _types[i], cf));
                 }
                 if (typedNotes.Count > 0)
@@ -912,7 +912,7 @@ namespace gardeto.addin.Ribbon.Forms
             else { _lblStatus.ForeColor = Color.DimGray; _lblStatus.Text = "Saving…"; }
 
             string error = null;
-            bool ok2 = await Task.Run(() =>
+            bool persisted = await Task.Run(() =>
             {
                 try
                 {
@@ -954,7 +954,7 @@ namespace gardeto.addin.Ribbon.Forms
             GC.KeepAlive(report);
             SetBusy(false);
             ResetProgress();
-            if (!ok2) { SetError("Persist failed: " + error); return; }
+            if (!persisted) { SetError("Persist failed: " + error); return; }
 
             DialogResult = DialogResult.OK;
             Close();
@@ -971,7 +971,7 @@ namespace gardeto.addin.Ribbon.Forms
             string sourceTable;
             // The stage already holds every column as text, so the all-text MySQL path reads it
             // directly without building __cx_typed.
-            if (allText) sourceTable = "__cx_load_stage";
+            if (allText) sourceTable = CsvTypeLoadHelper.StageTable;
             else
             {
                 string ignore;
