@@ -277,9 +277,7 @@ namespace gardeto.addin
                 // Ensure the database is connected
                 if (!DatabaseConnectionHelper.EnsureConnected(dbName, out string connectError))
                 {
-                    object[,] errorArray = new object[1, 1];
-                    errorArray[0, 0] = "DB ERROR: " + (connectError ?? "database not connected");
-                    return errorArray;
+                    return new object[,] { { "DB ERROR: " + (connectError ?? "database not connected") } };
                 }
 
                 // For direct (non-output_table) SELECT queries, cap the result at 1,000,000 rows so
@@ -289,11 +287,11 @@ namespace gardeto.addin
                 // Only statements starting with SELECT are wrapped. Leading WITH clauses and
                 // statements that begin with a comment pass through uncapped.
                 bool isSelectQuery = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase);
-                bool isNewTableOutput = string.IsNullOrWhiteSpace(outputTableName);
+                bool isDirectOutput = string.IsNullOrWhiteSpace(outputTableName);
                 // The limit of MaxOutputRows + 2 leaves room for one extra row, so more than
                 // 1,000,000 rows can be detected below. Trailing semicolons are dropped, since
                 // they would not parse inside the parentheses.
-                string effectiveSql = (isSelectQuery && isNewTableOutput)
+                string effectiveSql = (isSelectQuery && isDirectOutput)
                     ? $"SELECT * FROM ({sql.TrimEnd(';', ' ', '\t', '\r', '\n')}) AS _t LIMIT {MaxOutputRows + 2}"
                     : sql;
 
@@ -340,9 +338,7 @@ namespace gardeto.addin
                 {
                     for (int j = 0; j < cols; j++)
                     {
-                        IntPtr cellPtr = dataPtrs[i * cols + j];
-                        string cell = NativeString.Utf8(cellPtr) ?? "";
-                        result[i, j] = cell;
+                        result[i, j] = NativeString.Utf8(dataPtrs[i * cols + j]) ?? "";
                     }
                 }
 
@@ -502,7 +498,7 @@ namespace gardeto.addin
             Description = "Load data from an Excel range into a database table. Range formats: \"A1:C10\" (active sheet), \"Sheet2!A1:C10\" (named sheet), \"[Book1.xlsx]Sheet2!A1:C10\" (open workbook)",
             Category = "DataExecuter",
             IsThreadSafe = false)]
-        public static string DSLoadXLSXRange(
+        public static string DS_LoadXLSXRange(
             [ExcelArgument(Name = "db_ref", Description = "Database reference")] string dbName,
             [ExcelArgument(Name = "table_name", Description = "Target table name to create or replace")] string tableName,
             [ExcelArgument(Name = "range_address", Description = "Range: \"A1:C10\", \"Sheet2!A1:C10\", or \"[Book1.xlsx]Sheet2!A1:C10\"")] string rangeAddress)

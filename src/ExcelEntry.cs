@@ -64,7 +64,6 @@ public class ExcelEntry : IExcelAddIn
             if (createDBResult.Success)
             {
                 var dbHandle = createDBResult.NativeHandle;
-                var out_db_handler = createDBResult.Result;
                 // Nonzero means failure. The message pointer is read as UTF-8.
                 var ret = DataExecuteReference.create_table_sql_api(dbHandle, ddl, out nint out_message_ptr);
                 if (ret != 0 && out_message_ptr != IntPtr.Zero)

@@ -32,7 +32,7 @@ namespace gardeto.addin.tests
             Assert.Equal("Please check the license", DataExecuteUDF.DS_LoadCSV(db, "t", "a.csv"));
             Assert.Equal("Please check the license", DataExecuteUDF.DS_LoadTXT(db, "t", "a.txt"));
             Assert.Equal("Please check the license", DataExecuteUDF.DS_LoadXLSX(db, "t", "a.xlsx"));
-            Assert.Equal("Please check the license", DataExecuteUDF.DSLoadXLSXRange(db, "t", "A1:B2"));
+            Assert.Equal("Please check the license", DataExecuteUDF.DS_LoadXLSXRange(db, "t", "A1:B2"));
             Assert.Equal("PLEASE CHECK THE LICENSE", DataExecuteUDF.DS_DeleteTable(db, "keep"));
             Assert.Equal(1, QueryBuilderUDF.CX_TopN(db, "keep", 1).GetLength(0));
         }

@@ -21,8 +21,7 @@ namespace gardeto.addin.Functions
         {
             try
             {
-                int count = SystemConfigurationsReference.get_logical_cpu_count();
-                return count;
+                return SystemConfigurationsReference.get_logical_cpu_count();
             }
             catch (System.Exception ex)
             {
