@@ -141,7 +141,7 @@ namespace gardeto.addin
         private DataGridView dataGridView1;
         private Button save;
         private Label label1;
-        private Label setupTableBtn;
+        private Label setupTableTitle;
 
         protected override void Dispose(bool disposing)
         {
@@ -157,7 +157,7 @@ namespace gardeto.addin
             dataGridView1 = new DataGridView();
             save = new Button();
             label1 = new Label();
-            setupTableBtn = new Label();
+            setupTableTitle = new Label();
             ((ISupportInitialize)dataGridView1).BeginInit();
             SuspendLayout();
             // 
@@ -190,23 +190,23 @@ namespace gardeto.addin
             label1.Size = new System.Drawing.Size(100, 23);
             label1.TabIndex = 0;
             // 
-            // setupTableBtn
+            // setupTableTitle
             // 
-            setupTableBtn.AutoSize = true;
-            setupTableBtn.Font = new Font("Microsoft Sans Serif", 16.125F, FontStyle.Bold, GraphicsUnit.Point, 0);
-            setupTableBtn.ForeColor = SystemColors.Highlight;
-            setupTableBtn.Location = new System.Drawing.Point(658, 42);
-            setupTableBtn.Name = "setupTableBtn";
-            setupTableBtn.Size = new System.Drawing.Size(265, 51);
-            setupTableBtn.TabIndex = 2;
-            setupTableBtn.Text = "Setup Table";
+            setupTableTitle.AutoSize = true;
+            setupTableTitle.Font = new Font("Microsoft Sans Serif", 16.125F, FontStyle.Bold, GraphicsUnit.Point, 0);
+            setupTableTitle.ForeColor = SystemColors.Highlight;
+            setupTableTitle.Location = new System.Drawing.Point(658, 42);
+            setupTableTitle.Name = "setupTableTitle";
+            setupTableTitle.Size = new System.Drawing.Size(265, 51);
+            setupTableTitle.TabIndex = 2;
+            setupTableTitle.Text = "Setup Table";
             // 
             // SetupTable
             // 
             AutoScaleDimensions = new System.Drawing.SizeF(12F, 25F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(1545, 795);
-            Controls.Add(setupTableBtn);
+            Controls.Add(setupTableTitle);
             Controls.Add(label1);
             Controls.Add(save);
             Controls.Add(dataGridView1);

@@ -196,27 +196,27 @@ namespace gardeto.addin.Ribbon.FormHelpers
                     // Embedded double quotes are doubled so the name stays inside one quoted
                     // identifier.
                     string quotedName = tableName.Replace("\"", "\"\"");
-                    int rc2 = DataExecuteReference.get_table_data_api(
+                    int describeRc = DataExecuteReference.get_table_data_api(
                         createRes.NativeHandle, $"DESCRIBE \"{quotedName}\"",
                         out IntPtr cArr, out int cRows, out int cCols, out IntPtr cErr);
                     if (cErr != IntPtr.Zero) DataExecuteReference.free_string(cErr);
                     // If DESCRIBE fails the table is still listed, just without columns.
-                    if (rc2 != 0 || cArr == IntPtr.Zero) { sb.AppendLine("Table: " + tableName); continue; }
+                    if (describeRc != 0 || cArr == IntPtr.Zero) { sb.AppendLine("Table: " + tableName); continue; }
 
                     var cCells = new IntPtr[cRows * cCols];
                     System.Runtime.InteropServices.Marshal.Copy(cArr, cCells, 0, cCells.Length);
-                    var cols2 = new List<string>();
+                    var columnDefs = new List<string>();
                     for (int i = 1; i < cRows; i++)
                     {
                         string col = NativeString.Utf8(cCells[i * cCols]) ?? string.Empty;
                         // Assumes DESCRIBE puts the column name in column 0 and its type in column
                         // 1.
                         string typ = NativeString.Utf8(cCells[i * cCols + 1]) ?? string.Empty;
-                        if (!string.IsNullOrWhiteSpace(col)) cols2.Add($"{col} {typ}");
+                        if (!string.IsNullOrWhiteSpace(col)) columnDefs.Add($"{col} {typ}");
                     }
                     DataExecuteReference.free_table(cArr, cRows, cCols);
                     // Each line reads like "Table: orders (id INTEGER, total DOUBLE)".
-                    sb.AppendLine($"Table: {tableName} ({string.Join(", ", cols2)})");
+                    sb.AppendLine($"Table: {tableName} ({string.Join(", ", columnDefs)})");
                 }
                 return sb.ToString();
             }

@@ -121,15 +121,14 @@ namespace gardeto.addin.Ribbon.Forms
       };
       rightPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
-      // rh is the height of the title row and rs the height of each field row.
-      int rh = 44, rs = 40;
+      int titleRowHeight = 44, fieldRowHeight = 40;
       // Row layout: row 0 is the title, row 1 is a 12-pixel spacer, rows 2 to 11 are five
       // label/input pairs, and row 12 takes the remaining height for status and buttons. That
       // makes 13 rows, matching RowCount.
-      rightPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, rh));
+      rightPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, titleRowHeight));
       rightPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 12));
       for (int i = 0; i < 10; i++)
-        rightPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, rs));
+        rightPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, fieldRowHeight));
 
       rightPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
